@@ -1,0 +1,35 @@
+using MisaLio.Api.Core.Services.Terminal.MONET.Common;
+
+namespace MisaLio.Api.Core.Services.Terminal.MONET.Message.Fids
+{
+    /// <summary>
+    /// Decimal amount with 2 implied decimals. For example, 12.34 is sent as "1234".
+    /// </summary>
+    public class BAmount1Fid : BPrimitiveFid<decimal>
+    {
+        /// <summary>
+        /// This value must match on both read and write, or every amount is scaled by a power of
+        /// 10.
+        /// </summary>
+        private const int DIGITS = 2;
+
+        public BAmount1Fid(byte[] bytes) : base(BConstants.FID_ID_AMOUNT_1, bytes)
+        {
+        }
+
+        public BAmount1Fid(decimal value) : base(BConstants.FID_ID_AMOUNT_1, null)
+        {
+            SetValue(value);
+        }
+
+        public override decimal GetValue()
+        {
+            return BDataConverter.ToDecimal(this.asciiBytes, DIGITS);
+        }
+
+        public override void SetValue(decimal value)
+        {
+            this.asciiBytes = BDataConverter.ToBytes(value, DIGITS);
+        }
+    }
+}
