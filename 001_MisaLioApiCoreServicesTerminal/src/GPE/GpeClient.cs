@@ -29,7 +29,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE {
         /// <summary>
         /// All clients write to one file under the user's roaming application data folder.
         /// </summary>
-        private static readonly string LOG_FILE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MisaLio\\terminal-gpe-log.txt";
+        private static readonly string LOG_FILE_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MisaLio", "terminal-gpe-log.txt");
 
 
 

@@ -6,6 +6,7 @@ using MisaLio.Api.Core.Services.Terminal.MONET.Terminal;
 using log4net;
 using log4net.Appender;
 using log4net.Layout;
+using log4net.Repository.Hierarchy;
 using MisaLio.Api.Core.Services.Terminal.Common;
 
 namespace MisaLio.Api.Core.Services.Terminal.MONET
@@ -17,9 +18,9 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 	public class BClient : IDisposable
 	{
 
-		private static String LOG_FILE_PATH =
-			System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData)
-			+@"\MisaLio\terminal-b-log.txt";
+		private static String LOG_FILE_PATH = System.IO.Path.Combine(
+			System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
+			"MisaLio", "terminal-b-log.txt");
 
 		private readonly log4net.ILog logger;
 
@@ -32,8 +33,8 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 			// appender to the same logger and each line is then written once per appender.
 			logger = LogManager.GetLogger(typeof (BTerminal));
 
-			logger.Logger.AddAppender(GetLogAppender());
-			logger.Logger.Level = log4net.Core.Level.Debug;
+			((Logger)logger.Logger).AddAppender(GetLogAppender());
+			((Logger)logger.Logger).Level = log4net.Core.Level.Debug;
 
             logger.Debug("====================\r\n");
 
@@ -440,7 +441,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 
 		private void FlushLogger()
 		{
-			var loggerAppenders = logger.Logger.Appenders;
+			var loggerAppenders = ((Logger)logger.Logger).Appenders;
 			foreach (var loggerAppender in loggerAppenders)
 			{
 				var appender = loggerAppender as RollingFileAppender;

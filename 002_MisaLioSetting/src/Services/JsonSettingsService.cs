@@ -11,8 +11,8 @@ namespace MisaLio.Setting.Services
         /// <summary>
         /// Same folder as the INI copy.
         /// </summary>
-        private static string CONFIG_FOLDER_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\MisaLio";
-        private static string CONFIG_FILE_PATH = CONFIG_FOLDER_PATH + "\\ehub_config.json";
+        private static string CONFIG_FOLDER_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MisaLio");
+        private static string CONFIG_FILE_PATH = Path.Combine(CONFIG_FOLDER_PATH, "ehub_config.json");
 
 
 

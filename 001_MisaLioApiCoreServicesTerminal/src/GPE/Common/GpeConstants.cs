@@ -30,6 +30,35 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Common
 		public const byte FID_ID_TRN_ID = (byte)'n';
 		public const byte FID_ID_CARD_BRAND = (byte)'J';
 
+		// Names the message code reads, standing for the constants above
+		public const byte STX = MSG_STX;
+		public const byte ETX = MSG_ETX;
+
+		public static class Delimiter
+		{
+			public const byte PRIMITIVE = MSG_FS;
+			public const byte GROUP = MSG_GS;
+		}
+
+		public static class Length
+		{
+			// GpeHeader's fixed layout
+			public const int HEADER = 36;
+		}
+
+		public static class Fid
+		{
+			public const byte AMOUNT = FID_ID_AMOUNT;
+			public const byte TRANSACTION_TYPE = FID_ID_TRANSACTION_TYPE;
+			public const byte APPROVAL_CODE = FID_ID_APPROVAL_CODE;
+			public const byte PAN = FID_ID_PAN;
+			public const byte RESPONSE_CODE = FID_ID_RESPONSE_CODE;
+			public const byte INVOICE_NUMBER = FID_ID_INVOICE_NUMBER;
+			public const byte CURRENCY_CODE = FID_ID_CURRENCY_CODE;
+			public const byte TRANSACTION_ID = FID_ID_TRN_ID;
+			public const byte CARD_BRAND = FID_ID_CARD_BRAND;
+		}
+
 		//ASCII constants
 		public const byte CH_0 = (byte)'0';
 		public const byte CH_1 = (byte)'1';

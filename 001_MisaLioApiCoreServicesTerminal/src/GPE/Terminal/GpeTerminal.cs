@@ -127,7 +127,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
                     terminalId = confirmation.Header.TerminalId;
                     // Only response messages are checked; a confirmation or activity message here
                     // ends the send phase.
-                    if (confirmation.Type == GpeMessage.MessageType.Response && (confirmation.ResponseCode < 0 || confirmation.ResponseCode > 10)) {
+                    if (confirmation.Type == GpeMessage.MessageType.Transaction && (confirmation.ResponseCode < 0 || confirmation.ResponseCode > 10)) {
                         throw new GpeCommandCodeException(confirmation);
                     }
                 } catch (Exception ex) {
@@ -178,7 +178,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
                 try {
                     response = GpeMessage.Parse(channel.Read(readingTimeout));
                     Log(response, LogType.RECV);
-                    if (response.Type == GpeMessage.MessageType.Response) {
+                    if (response.Type == GpeMessage.MessageType.Transaction) {
                         // Every response is confirmed before its code is checked, including
                         // responses that fail with a bad code.
                         SentConfirmationMessage(terminalId);

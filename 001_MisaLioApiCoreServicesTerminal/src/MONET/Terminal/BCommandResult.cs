@@ -56,7 +56,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Terminal
 				{
 					// A channel exception other than a timeout falls through to FAILED_ERROR, not
 					// FAILED_CODE.
-					if (channelException.Code == BChannelException.BChannelExceptionErrorCode.TIMEOUT)
+					if (channelException.Code == BChannelException.ErrorCode.TIMEOUT)
 					{
 						return BCommandResultState.FAILED_TIMEOUT;
 					}

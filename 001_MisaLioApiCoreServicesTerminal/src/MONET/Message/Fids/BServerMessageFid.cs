@@ -9,6 +9,12 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message.Fids
     /// </summary>
     public class BServerMessageFid : BPrimitiveFid<string>
     {
+        static BServerMessageFid()
+        {
+            // .NET knows code page 28592 only through the code-pages provider.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public BServerMessageFid(byte[] bytes) : base(BConstants.FID_ID_SERVER_MSG, bytes)
         {
         }
