@@ -1,6 +1,7 @@
 // Starts one stand-in on 127.0.0.1 until Enter or the end of input:
 //   gpe PORT [CARD_LIMIT]   the GPE card terminal
 //   b PORT [CARD_LIMIT]     the MONET "B" card terminal
+//   callback PORT           the callback service
 using System;
 using System.Globalization;
 using System.Threading;
@@ -13,10 +14,20 @@ namespace MisaLio.Stubs
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("usage: gpe|b PORT [CARD_LIMIT]");
+                Console.Error.WriteLine("usage: gpe|b PORT [CARD_LIMIT] | callback PORT");
                 return 2;
             }
             int port = int.Parse(args[1]);
+            if (args[0] == "callback")
+            {
+                using (var callback = new CallbackServiceStub(port))
+                {
+                    callback.Start();
+                    Console.WriteLine("callback service stand-in listening on http://127.0.0.1:{0}/callback", port);
+                    WaitForEnd();
+                }
+                return 0;
+            }
             decimal? cardLimit = args.Length > 2 ? decimal.Parse(args[2], CultureInfo.InvariantCulture) : (decimal?)null;
 
             TerminalStub stub;

@@ -10,7 +10,7 @@ namespace MisaLio.Worker
 {
     public partial class Program
     {
-        static string LOG_FILE_PATH = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\MisaLio\worker-log.txt";
+        static string LOG_FILE_PATH = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "MisaLio", "worker-log.txt");
 
         public static ILog Logger;
 

@@ -18,8 +18,9 @@ namespace MisaLio.Worker
         // Aplikaci nelze spustit znovu, dokud běží předchozí.
         private static Mutex mutex = new Mutex(true, "MisaLio.Worker.Mutex.1");
 
+        // MISALIO_FUNCTIONS_URL points the callback at another host, such as a service on this machine.
         private static readonly string FUNCTIONS_URL =
-            "https://callback-functions.example";
+            Environment.GetEnvironmentVariable("MISALIO_FUNCTIONS_URL") ?? "https://callback-functions.example";
 
         private static readonly string CALLBACK_FUNC_URL = "/callback";
 

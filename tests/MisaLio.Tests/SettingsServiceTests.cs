@@ -1,4 +1,6 @@
 using System.IO;
+using System.Xml.Linq;
+using MisaLio.Api.Core;
 using MisaLio.Setting;
 using Xunit;
 
@@ -29,6 +31,20 @@ namespace MisaLio.Tests
             Assert.Contains("TerminalPort = \"2051\"", lines);
             Assert.Contains("[Terminal]", lines);
             Assert.Equal(File.ReadAllLines(Path.Combine(System.AppContext.BaseDirectory, "gpe_config.ini")).Length, lines.Length);
+        }
+
+        [Fact]
+        public void ControllerInXmlModeWritesTheDataAsXml()
+        {
+            SettingsService.Instance.Set(SettingsService.SETTING_TERMINAL_PROTOCOL, SettingsService.SETTING_TERMINAL_PROTO_GPE);
+            SettingsService.Instance.Set(SettingsService.SETTING_TERMINAL_IP, "127.0.0.1");
+
+            var result = new Controller(SerializationMode.XML).Check();
+
+            Assert.Equal(OperationStatus.OK, result.Status);
+            var data = XElement.Parse(result.Data);
+            Assert.Equal("GPE", (string)data.Element(SettingsService.SETTING_TERMINAL_PROTOCOL));
+            Assert.Equal("127.0.0.1", (string)data.Element(SettingsService.SETTING_TERMINAL_IP));
         }
     }
 }
