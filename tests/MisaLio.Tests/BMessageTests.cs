@@ -76,16 +76,5 @@ namespace MisaLio.Tests
 
             Assert.Equal(expected, exception.Code);
         }
-
-        [Theory]
-        [InlineData("5.07", "507")]
-        [InlineData("12.345", "1234")]
-        public void AmountIsWrittenWithTwoImpliedDecimals(string amount, string expected)
-        {
-            decimal value = decimal.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
-
-            Assert.Equal(expected, Encoding.ASCII.GetString(BDataConverter.ToBytes(value, 2)));
-            Assert.Equal(System.Math.Round(value, 2), BDataConverter.ToDecimal(Encoding.ASCII.GetBytes(expected), 2));
-        }
     }
 }

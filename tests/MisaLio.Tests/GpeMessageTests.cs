@@ -6,6 +6,7 @@ using MisaLio.Api.Core.Services.Terminal.Common;
 using MisaLio.Api.Core.Services.Terminal.GPE.Common;
 using MisaLio.Api.Core.Services.Terminal.GPE.Message;
 using MisaLio.Api.Core.Services.Terminal.GPE.Message.Fids;
+using MisaLio.Api.Core.Services.Terminal.MONET.Message;
 using Xunit;
 
 namespace MisaLio.Tests
@@ -114,12 +115,14 @@ namespace MisaLio.Tests
         [Theory]
         [InlineData("5.07", "507")]
         [InlineData("12.345", "1234")]
-        public void AmountIsWrittenWithTwoImpliedDecimals(string amount, string expected)
+        public void AmountIsWrittenWithTwoImpliedDecimalsInBothProtocols(string amount, string expected)
         {
             decimal value = decimal.Parse(amount, System.Globalization.CultureInfo.InvariantCulture);
 
             Assert.Equal(expected, Encoding.ASCII.GetString(GpeDataConverter.ToBytes(value, 2)));
+            Assert.Equal(expected, Encoding.ASCII.GetString(BDataConverter.ToBytes(value, 2)));
             Assert.Equal(Math.Round(value, 2), GpeDataConverter.ToDecimal(Encoding.ASCII.GetBytes(expected), 2));
+            Assert.Equal(Math.Round(value, 2), BDataConverter.ToDecimal(Encoding.ASCII.GetBytes(expected), 2));
         }
 
         [Fact]
