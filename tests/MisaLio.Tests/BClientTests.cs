@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using log4net;
+using log4net.Repository.Hierarchy;
 using MisaLio.Api.Core.Services.Terminal.Common;
 using MisaLio.Api.Core.Services.Terminal.MONET;
+using MisaLio.Api.Core.Services.Terminal.MONET.Channel;
 using MisaLio.Api.Core.Services.Terminal.MONET.Common;
 using MisaLio.Api.Core.Services.Terminal.MONET.Message;
+using MisaLio.Api.Core.Services.Terminal.MONET.Terminal;
 using MisaLio.Stubs;
 using Xunit;
 
@@ -110,6 +115,85 @@ namespace MisaLio.Tests
 
             Assert.False(result.Success);
             Assert.Equal(BTransactionException.TransactionErrorCode.FAILED_PARTIAL_APPROVEMENT_REVERSED, result.Error.ErrorCode);
+        }
+
+        /// <summary>
+        /// Approves every request only partially, for 300, and drops the connection at a reversal.
+        /// </summary>
+        private class UnreversibleTerminal : TerminalStub
+        {
+            public UnreversibleTerminal() : base(0, null)
+            {
+            }
+
+            protected override void Serve(Stream stream)
+            {
+                byte[] frame;
+                while ((frame = ReadFrame(stream)) != null)
+                {
+                    var request = BMessage.Parse(frame);
+                    if (request.Header.MessageId == MessageId.Activity)
+                    {
+                        continue;
+                    }
+                    if (request.TransactionType == BConstants.Transaction.REVERSAL)
+                    {
+                        return;
+                    }
+                    WriteFrame(stream, new BMessage()
+                        .SetProtocolId(ProtocolId.B)
+                        .SetMessageId(MessageId.TrasnsactionResponse)
+                        .SetVersion(1)
+                        .SetTerminalId("TERM0001")
+                        .SetDate(DateTime.Now)
+                        .SetTransactionType(request.TransactionType.Value)
+                        .SetAmount1(300m)
+                        .SetApprovalCode("000001")
+                        .SetResponseCode(10)
+                        .ToBytes());
+                }
+            }
+        }
+
+        [Fact]
+        public void UnreversedCashbackLeavesGoodsAndCashLessTheApprovalToPay()
+        {
+            using (var unreversible = new UnreversibleTerminal())
+            {
+                unreversible.Start();
+                BTransactionResult result;
+                using (var client = new BClient("127.0.0.1", unreversible.Port))
+                {
+                    result = client.Cashback(400m, 100m, Currency.CZK);
+                }
+
+                Assert.Equal(BTransactionException.TransactionErrorCode.FAILED_PARTIAL_APPROVEMENT_UNREVERSED, result.Error.ErrorCode);
+                Assert.Contains("Částku 200 Kč doplatit", result.Error.Message);
+            }
+        }
+
+        private static int LogAppenders()
+        {
+            return ((Logger)LogManager.GetLogger(typeof(BTerminal)).Logger).Appenders.Count;
+        }
+
+        [Fact]
+        public void DisposedClientLeavesNoLogAppender()
+        {
+            int appenders = LogAppenders();
+
+            Run(client => client.Handshake());
+
+            Assert.Equal(appenders, LogAppenders());
+        }
+
+        [Fact]
+        public void ClosedPortThrowsAChannelErrorAndLeavesNoLogAppender()
+        {
+            int appenders = LogAppenders();
+
+            Assert.Throws<BChannelException>(() => new BClient("127.0.0.1", WorkerFixture.FreePort()));
+            Assert.Equal(appenders, LogAppenders());
         }
     }
 }

@@ -48,6 +48,35 @@ namespace MisaLio.Tests
         }
 
         [Fact]
+        public void SettersUpdateTheirOwnFieldAndTheLength()
+        {
+            var fids = new List<BFid> { new BPanFid("************1234"), new BDefaultFid(BConstants.FID_ID_INVOICE_NUMBER_1, "INV-1") };
+            var sent = new BMessage(CreatePurchase().Header, fids)
+                .SetPartialApprovement(1)
+                .SetPartialApprovement(0)
+                .SetInvoiceNumber2("F-1")
+                .SetInvoiceNumber2("F-22")
+                .SetAmount1(1m)
+                .SetAmount1(1000m);
+
+            byte[] bytes = sent.ToBytes();
+            string text = Encoding.ASCII.GetString(bytes);
+
+            Assert.Equal(bytes.Length - 38, sent.Header.Length);
+            Assert.Contains("\u001C9\u001DP0\u001DSF-22\u001C", text);
+            Assert.Contains("\u001CSINV-1\u001C", text);
+            Assert.Equal("************1234", sent.PAN);
+            Assert.Equal(1000m, BMessage.Parse(bytes).Amount1);
+        }
+
+        [Fact]
+        public void AmountWithoutDecimalDigitsIsTheInteger()
+        {
+            Assert.Equal("1234", Encoding.ASCII.GetString(BDataConverter.ToBytes(1234m, 0)));
+            Assert.Equal(1234m, BDataConverter.ToDecimal(Encoding.ASCII.GetBytes("1234"), 0));
+        }
+
+        [Fact]
         public void ServerMessageIsReadAsLatin2()
         {
             // "Zamítnuto, č." in ISO-8859-2: í is 0xED, č is 0xE8.

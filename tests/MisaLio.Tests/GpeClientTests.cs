@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using log4net;
+using log4net.Repository.Hierarchy;
 using MisaLio.Api.Core.Services.Terminal.Common;
 using MisaLio.Api.Core.Services.Terminal.GPE;
 using MisaLio.Api.Core.Services.Terminal.GPE.Common;
+using MisaLio.Api.Core.Services.Terminal.GPE.Terminal;
 using MisaLio.Stubs;
 using Xunit;
 
@@ -106,10 +109,12 @@ namespace MisaLio.Tests
             int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
+            var appenders = ((Logger)LogManager.GetLogger(typeof(GpeTerminal)).Logger).Appenders;
             var result = Run(client => client.Handshake(), closedPort);
 
             Assert.False(result.Success);
-            Assert.NotNull(result.Error);
+            Assert.Equal(GpeTransactionException.TransactionErrorCode.FAILED_CHANNEL, result.Error.ErrorCode);
+            Assert.Equal(appenders.Count, ((Logger)LogManager.GetLogger(typeof(GpeTerminal)).Logger).Appenders.Count);
         }
     }
 }

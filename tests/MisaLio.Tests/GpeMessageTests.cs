@@ -75,6 +75,19 @@ namespace MisaLio.Tests
         }
 
         [Fact]
+        public void SettingAFidAgainKeepsLengthAndCrc()
+        {
+            var sent = CreatePurchase().SetAmount(5m).SetInvoiceNumber("INVOICE-12");
+
+            byte[] bytes = sent.ToBytes();
+            var parsed = GpeMessage.Parse(bytes);
+
+            Assert.Equal(5m, parsed.Amount);
+            Assert.Equal("INVOICE-12", parsed.InvoiceNumber);
+            Assert.Equal(bytes.Length - GpeConstants.Length.HEADER - 2, sent.Header.Length);
+        }
+
+        [Fact]
         public void ChangedFidFailsTheCrc()
         {
             byte[] bytes = CreatePurchase().ToBytes();

@@ -23,6 +23,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE {
     public class GpeClient : IDisposable {
 
         private readonly ILog logger;
+        private readonly RollingFileAppender logAppender;
         private readonly IGpeChannel channel;
         private readonly GpeTerminal terminal;
 
@@ -34,10 +35,11 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE {
 
 
         public GpeClient(string remoteAddress, int remotePort) {
-            // The logger is shared by type, so every new client adds another appender to it and
-            // lines may be written more than once.
+            // The logger is shared by type, so each client adds its own appender here and removes
+            // it again in Dispose.
             logger = LogManager.GetLogger(typeof(GpeTerminal));
-            ((Logger)logger.Logger).AddAppender(GetLogAppender());
+            logAppender = GetLogAppender();
+            ((Logger)logger.Logger).AddAppender(logAppender);
             ((Logger)logger.Logger).Level = log4net.Core.Level.Debug;
             logger.Debug("====================\r\n");
 
@@ -219,12 +221,14 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE {
 
         /// <summary>
         /// Writes the closing separator and flushes the file appenders so the session is on disk
-        /// before the client goes away.
+        /// before the client goes away, then removes and closes this client's appender.
         /// </summary>
         public void Dispose()
         {
             logger.Debug("====================\r\n\r\n");
             FlushLogger();
+            ((Logger)logger.Logger).RemoveAppender(logAppender);
+            logAppender.Close();
         }
 
         private void FlushLogger()

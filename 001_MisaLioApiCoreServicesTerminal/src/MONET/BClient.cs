@@ -23,17 +23,19 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 			"MisaLio", "terminal-b-log.txt");
 
 		private readonly log4net.ILog logger;
+		private readonly RollingFileAppender logAppender;
 
 		private readonly BIChannel channel;
 		private readonly BTerminal terminal;
 
 		public BClient(String remoteAddress, int remotePort)
 		{
-			// The logger is keyed on BTerminal, so every BClient constructed adds another file
-			// appender to the same logger and each line is then written once per appender.
+			// The logger is keyed on BTerminal and shared by every BClient, so each client adds
+			// its own file appender here and removes it again in Dispose.
 			logger = LogManager.GetLogger(typeof (BTerminal));
 
-			((Logger)logger.Logger).AddAppender(GetLogAppender());
+			logAppender = GetLogAppender();
+			((Logger)logger.Logger).AddAppender(logAppender);
 			((Logger)logger.Logger).Level = log4net.Core.Level.Debug;
 
             logger.Debug("====================\r\n");
@@ -44,7 +46,16 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 				RemotePort = remotePort
 			}, logger);
 
-			channel.Open();
+			try
+			{
+				channel.Open();
+			}
+			catch (Exception)
+			{
+				// No caller can dispose a client whose constructor failed.
+				Dispose();
+				throw;
+			}
 
 			terminal = new BTerminal(channel, logger);
 		}
@@ -113,11 +124,11 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 
 				ValidateFinancialTransaction(transaction, terminalId);
 
-                // The partial-approval check compares against amount alone, so the shortfall in
-                // the message excludes the cash part.
+                // The approved amount covers goods and cash, so the shortfall is counted from
+                // their sum.
                 if (transaction.ResponseCode == 10)
                 {
-                    ReversalPartialApprovement(transaction.ApprovalCode, amount, transaction.Amount1);
+                    ReversalPartialApprovement(transaction.ApprovalCode, amount + cash, transaction.Amount1);
                 }
 
 				return BTransactionResult.Ok(transaction);
@@ -419,7 +430,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 
 		/// <summary>
 		/// Closes the channel before the closing log line and flushes only rolling file appenders
-		/// so the session footer reaches disk.
+		/// so the session footer reaches disk, then removes and closes this client's appender.
 		/// </summary>
 		public void Dispose()
 		{
@@ -427,6 +438,8 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET
 
 			logger.Debug("====================\r\n\r\n");
 			FlushLogger();
+			((Logger)logger.Logger).RemoveAppender(logAppender);
+			logAppender.Close();
 		}
 
 		private void LogBegin(String loggingName)

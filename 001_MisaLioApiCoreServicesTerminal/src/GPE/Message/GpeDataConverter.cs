@@ -14,11 +14,12 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
         /// <summary>
         /// Writes the value as fixed-point digits with no decimal separator. With 2 digits, 12.5
         /// becomes "1250". Math.Round on a decimal rounds half to even, so 12.345 becomes "1234".
+        /// With 0 digits only the integer is written.
         /// </summary>
         public static byte[] ToBytes(decimal value, int decimalDigits)
         {
             decimal exp = (decimal)Math.Pow(10, decimalDigits);
-            var format = "{0}{1:" + "0".PadRight(decimalDigits, '0') + "}";
+            var format = "{0}" + (decimalDigits > 0 ? "{1:" + "0".PadRight(decimalDigits, '0') + "}" : "");
 
             decimal rounded = Math.Round(value, decimalDigits);
             decimal integral = Math.Truncate(rounded);
@@ -64,7 +65,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
         /// <summary>
         /// Reverse of ToBytes(decimal). The last decimalDigits characters are the fraction, so
         /// "1250" with 2 digits reads as 12.50. A string shorter than that is all fraction: "5"
-        /// reads as 0.05.
+        /// reads as 0.05. With 0 digits there is no fraction.
         /// </summary>
         public static decimal ToDecimal(byte[] bytes, int decimalDigits)
         {
@@ -74,7 +75,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             // Max keeps the offset at zero when the string has fewer characters than
             // decimalDigits.
             int fractionalPos = Math.Max(0, value.Length - decimalDigits);
-            decimal dec = decimal.Parse(value.Substring(fractionalPos)) / exp;
+            decimal dec = decimalDigits > 0 ? decimal.Parse(value.Substring(fractionalPos)) / exp : decimal.Zero;
             decimal integral = (fractionalPos > 0 ? decimal.Parse(value.Substring(0, fractionalPos)) : decimal.Zero);
 
             return integral + dec;

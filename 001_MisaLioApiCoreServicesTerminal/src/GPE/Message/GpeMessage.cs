@@ -413,8 +413,8 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
         }
 
         /// <summary>
-        /// The update path changes only the FID value. Length and CRC are recalculated only when a
-        /// FID is added.
+        /// The update path changes the FID value and then recalculates length and CRC, as adding a
+        /// FID does.
         /// </summary>
         GpeMessage EnsureFid<T>(byte id, T value, Action<T> factory)
         {
@@ -423,7 +423,11 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             if (fid == null)
                 factory(value);
             else
+            {
                 fid.SetValue(value);
+                UpdateLength();
+                UpdateCrc();
+            }
 
             return this;
         }

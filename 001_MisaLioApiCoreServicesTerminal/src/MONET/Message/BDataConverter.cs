@@ -9,12 +9,13 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
     {
         /// <summary>
         /// Writes a fixed-point number without a decimal separator. For example, 12.345 with 2
-        /// digits rounds to 12.34 (Math.Round on decimal rounds to even) and becomes "1234".
+        /// digits rounds to 12.34 (Math.Round on decimal rounds to even) and becomes "1234". With 0
+        /// digits only the integer is written.
         /// </summary>
         public static byte[] ToBytes(decimal value, int decimalDigits)
         {
             decimal multiplier = (decimal)Math.Pow(10, decimalDigits);
-            string pattern = "{0}{1:" + "0".PadRight(decimalDigits, '0') + "}";
+            string pattern = "{0}" + (decimalDigits > 0 ? "{1:" + "0".PadRight(decimalDigits, '0') + "}" : "");
 
             decimal rounded = Math.Round(value, decimalDigits);
             decimal integer = Math.Truncate(rounded);
@@ -60,6 +61,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
         /// <summary>
         /// The last decimalDigits characters are the fraction. For example, "1234" with 2 digits
         /// gives 12.34. A string no longer than decimalDigits is all fraction, so "5" gives 0.05.
+        /// With 0 digits there is no fraction.
         /// </summary>
         public static decimal ToDecimal(byte[] bytes, int decimalDigits)
         {
@@ -69,7 +71,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
 
             int index = Math.Max(0, str.Length - decimalDigits);
 
-            decimal fractional = decimal.Parse(str.Substring(index)) / divisor;
+            decimal fractional = decimalDigits > 0 ? decimal.Parse(str.Substring(index)) / divisor : decimal.Zero;
             return (index > 0 ? decimal.Parse(str.Substring(0, index)) : decimal.Zero) + fractional;
         }
 

@@ -343,10 +343,10 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
         {
             if (value == null) { return this; }
 
-            return EnsureFid(BConstants.FID_ID_INVOICE_NUMBER_1, value, (arg) =>
+            return EnsureFid(BConstants.SUBFID_ID_INVOICE_NUMBER_2, value, (arg) =>
             {
                 AddSubfid(BConstants.COMFID_ID_NINE, new BInvoiceNumber2Fid(arg));
-            });
+            }, BConstants.COMFID_ID_NINE);
         }
 
         public BMessage SetApprovalCode(string value)
@@ -359,10 +359,10 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
 
         public BMessage SetPartialApprovement(short value)
         {
-            return EnsureFid(BConstants.FID_ID_PAN, value, (arg) =>
+            return EnsureFid(BConstants.SUBFID_ID_PARTIAL_APPROVEMENT, value, (arg) =>
             {
                 AddSubfid(BConstants.COMFID_ID_NINE, new BPartialApprovementFid(arg));
-            });
+            }, BConstants.COMFID_ID_NINE);
         }
 
         public BMessage SetTransactionType(BConstants.Transaction value)
@@ -398,12 +398,13 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
         }
 
         /// <summary>
-        /// Updates the existing field in place, or creates it through the factory. The cast assumes
-        /// any existing field with this id holds a value of type T.
+        /// Updates the existing field in place and recalculates the length, or creates it through
+        /// the factory. With a composite id the field is looked up among that composite's
+        /// subfields. The cast assumes any existing field with this id holds a value of type T.
         /// </summary>
-        private BMessage EnsureFid<T>(byte id, T value, Action<T> factory)
+        private BMessage EnsureFid<T>(byte id, T value, Action<T> factory, byte? compositeId = null)
         {
-            var fid = (BPrimitiveFid<T>)GetFid(id);
+            var fid = (BPrimitiveFid<T>)(compositeId == null ? GetFid(id) : GetSubfid(compositeId.Value, id));
             if (fid == null)
             {
                 factory(value);
@@ -411,6 +412,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
             else
             {
                 fid.SetValue(value);
+                UpdateLength();
             }
 
             return this;

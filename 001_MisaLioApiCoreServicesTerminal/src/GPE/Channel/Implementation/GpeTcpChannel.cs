@@ -24,10 +24,18 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Channel.Implementation
 
 			_client = new TcpClient();
 			// Waits at most CONN_TIMEOUT; on expiry the connect attempt is not cancelled and the
-			// exception is raised as GENERAL, not TIMEOUT.
-			if (!_client.ConnectAsync(_config.RemoteAddress, _config.RemotePort).Wait(GpeConstants.CONN_TIMEOUT))
+			// exception is raised as GENERAL, not TIMEOUT. A refused connection is a channel error
+			// too. Close releases the client in both cases.
+			try
 			{
-				throw GpeChannelException.FailedWithException(new Exception("vypršel čas pro připojení k terminálu"));
+				if (!_client.ConnectAsync(_config.RemoteAddress, _config.RemotePort).Wait(GpeConstants.CONN_TIMEOUT))
+				{
+					throw GpeChannelException.FailedWithException(new Exception("vypršel čas pro připojení k terminálu"));
+				}
+			}
+			catch (AggregateException exception)
+			{
+				throw GpeChannelException.FailedWithException(exception.GetBaseException());
 			}
 			_stream = _client.GetStream();
 		}
@@ -35,13 +43,10 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Channel.Implementation
 		void IGpeChannel.Close()
 		{
 			_logger.DebugFormat("[{0}] closing connection\r\n\r\n", DateTime.Now.ToString("yyMMddHHmmss"));
-			// Resources are released only while the socket reports connected, so a dropped link
-			// leaves them undisposed.
-			if (_client.Connected == true)
-			{
-				_stream.Dispose();
-				_client.Dispose();
-			}
+			// Resources are released whether or not the link is still up; there is no stream after
+			// a failed Open.
+			_stream?.Dispose();
+			_client.Dispose();
 		}
 
 		byte[] IGpeChannel.Read(int timeout)

@@ -31,10 +31,19 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
             client = new TcpClient();
 
             // Connect is bounded at 15 seconds; a timeout is raised as a GENERAL channel error,
-            // not TIMEOUT, because the wrapped exception is not an IOException.
-            if (!client.ConnectAsync(config.RemoteAddress, config.RemotePort).Wait(15000))
+            // not TIMEOUT, because the wrapped exception is not an IOException. A timeout or a
+            // refused connection releases the client and comes out as a channel error.
+            try
             {
-                throw BChannelException.FailedWithException(new Exception("vypršel čas pro připojení k terminálu"));
+                if (!client.ConnectAsync(config.RemoteAddress, config.RemotePort).Wait(15000))
+                {
+                    throw BChannelException.FailedWithException(new Exception("vypršel čas pro připojení k terminálu"));
+                }
+            }
+            catch (Exception ex)
+            {
+                client.Dispose();
+                throw ex is BChannelException ? ex : BChannelException.FailedWithException(ex.GetBaseException());
             }
             stream = client.GetStream();
         }
@@ -43,13 +52,10 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
         {
             logger.DebugFormat("[{0}] Closing connection\r\n\r\n", DateTime.Now.ToString("yyMMddHHmmss"));
 
-            // Stream and client are disposed only while still connected; a dropped connection
-            // leaves them undisposed.
-            if (client.Connected)
-            {
-                stream.Dispose();
-                client.Dispose();
-            }
+            // Stream and client are disposed whether or not the connection is still up; there is
+            // no stream after a failed Open.
+            stream?.Dispose();
+            client.Dispose();
         }
 
         byte[] BIChannel.Read(int timeout)
