@@ -38,11 +38,11 @@ namespace MisaLio.Worker
             IDictionary<string, string> dict = new Dictionary<string, string>() { { "operation", uri.Host } };
             if (uri.Query.Length > 0)
             {
-                foreach (string pair in Uri.UnescapeDataString(uri.Query.Substring(1)).Split(new char[] { '&' }))
+                foreach (string pair in uri.Query.Substring(1).Split(new char[] { '&' }))
                 {
                     string[] parts = pair.Split(new char[] { '=' }, 2);
-                    string key = parts[0];
-                    string value = parts[1];
+                    string key = Uri.UnescapeDataString(parts[0]);
+                    string value = parts.Length > 1 ? Uri.UnescapeDataString(parts[1]) : string.Empty;
                     dict[key] = value;
                 }
             }

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net.Http;
+using System.Security;
 using System.Text;
 using System.Threading;
 
@@ -173,14 +174,14 @@ namespace MisaLio.Worker
             sb.AppendLine(@"<?xml version=""1.0"" encoding=""utf-8""?>");
             sb.AppendLine(@"<hub_result>");
             sb.AppendFormat("<status>{0}</status>", result.Status).AppendLine();
-            sb.AppendFormat("<error>{0}</error>", result.Error).AppendLine();
+            sb.AppendFormat("<error>{0}</error>", SecurityElement.Escape(result.Error)).AppendLine();
             sb.AppendLine(@"<data>");
             try
             {
                 var data = JObject.Parse(result.Data);
                 foreach (var jProperty in data.Properties())
                 {
-                    sb.AppendFormat("<{0}>{1}</{0}>", jProperty.Name, jProperty.Value.ToString()).AppendLine();
+                    sb.AppendFormat("<{0}>{1}</{0}>", System.Xml.XmlConvert.EncodeLocalName(jProperty.Name), SecurityElement.Escape(jProperty.Value.ToString())).AppendLine();
                 }
             }
             catch (Exception)

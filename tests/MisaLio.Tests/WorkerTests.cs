@@ -144,6 +144,15 @@ namespace MisaLio.Tests
         }
 
         [Fact]
+        public void EncodedSeparatorsStayInTheirValue()
+        {
+            var result = WorkerRun.Run("misalio://pay?amount=10&currency=CZK&invoice=F%2677%3D1&cbid=ekonom", stubs.Settings("GPE"));
+
+            AssertOk(result);
+            Assert.Equal("F&77=1", Data(result, "invoiceNumber"));
+        }
+
+        [Fact]
         public void PayOverTheCardLimitFailsWithThePartialApproval()
         {
             var result = WorkerRun.Run("misalio://pay?amount=500&currency=CZK&cbid=ekonom", stubs.Settings("B"));
@@ -260,6 +269,7 @@ namespace MisaLio.Tests
         [Theory]
         [InlineData("misalio://refill?cbid=ekonom", "GPE", "unsupported operation refill")]
         [InlineData("misalio://pay?amount=5&currency=XYZ&cbid=ekonom", "GPE", "Neznámá měna: XYZ")]
+        [InlineData("misalio://pay?amount=5&currency=%3CXYZ%3E&cbid=ekonom", "GPE", "Neznámá měna: <XYZ>")]
         [InlineData("misalio://pay?amount=5&currency=CZK&cbid=ekonom", null, "Neznámý protokol terminálu")]
         [InlineData("misalio://check?cbid=ekonom", null, "Neznámý protokol terminálu")]
         public void WrongRequestOrSettingsFailWithAMessage(string url, string protocol, string error)
