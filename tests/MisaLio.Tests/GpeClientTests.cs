@@ -109,12 +109,12 @@ namespace MisaLio.Tests
             int closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
 
-            var appenders = ((Logger)LogManager.GetLogger(typeof(GpeTerminal)).Logger).Appenders;
+            int appenders = ((Logger)LogManager.GetLogger(typeof(GpeTerminal)).Logger).Appenders.Count;
             var result = Run(client => client.Handshake(), closedPort);
 
             Assert.False(result.Success);
             Assert.Equal(GpeTransactionException.TransactionErrorCode.FAILED_CHANNEL, result.Error.ErrorCode);
-            Assert.Equal(appenders.Count, ((Logger)LogManager.GetLogger(typeof(GpeTerminal)).Logger).Appenders.Count);
+            Assert.Equal(appenders, ((Logger)LogManager.GetLogger(typeof(GpeTerminal)).Logger).Appenders.Count);
         }
     }
 }
