@@ -3,16 +3,16 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Common
 	public class GpeConstants
 	{
 		//Global constants
-		public const byte MSG_STX = (byte)0x02;
-		public const byte MSG_ETX = (byte)0x03;
+		public const byte MSG_STX = 0x02;
+		public const byte MSG_ETX = 0x03;
 		/// <summary>
 		/// Field and group separators between message fields.
 		/// </summary>
-		public const byte MSG_FS = (byte)0x1C;
-		public const byte MSG_GS = (byte)0x1D;
-		public const byte MSG_SPC = (byte)0x20;
-		public const byte MSG_CR = (byte)0x0D;
-		public const byte MSG_LF = (byte)0x0A;
+		public const byte MSG_FS = 0x1C;
+		public const byte MSG_GS = 0x1D;
+		public const byte MSG_SPC = 0x20;
+		public const byte MSG_CR = 0x0D;
+		public const byte MSG_LF = 0x0A;
 
 		//Header constants
 		public const byte HDR_PROTOCOL_ID_B = (byte)'B';

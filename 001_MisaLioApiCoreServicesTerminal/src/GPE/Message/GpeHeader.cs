@@ -95,7 +95,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             bytes.AddRange(Encoding.ASCII.GetBytes(string.Format("{0:X4}", Length)));
             bytes.AddRange(Encoding.ASCII.GetBytes(string.Format("{0:X4}", Crc16)));
 
-            return bytes.ToArray(); ;
+            return bytes.ToArray();
         }
 
         public override string ToString()

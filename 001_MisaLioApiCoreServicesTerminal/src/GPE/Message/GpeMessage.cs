@@ -41,7 +41,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             }
 
             // The header sits directly after STX.
-            var header = GpeHeader.Parse(bytes.Range(1, (int)GpeConstants.Length.HEADER));
+            var header = GpeHeader.Parse(bytes.Range(1, GpeConstants.Length.HEADER));
 
             if (string.IsNullOrWhiteSpace(header.TerminalId))
             {
@@ -49,7 +49,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             }
 
             // skip STX, HEADER and ETX.
-            var fids = ParseFids(bytes.Range(1 + (int)GpeConstants.Length.HEADER, bytes.Length - (int)GpeConstants.Length.HEADER - 2), GpeConstants.Delimiter.PRIMITIVE);
+            var fids = ParseFids(bytes.Range(1 + GpeConstants.Length.HEADER, bytes.Length - GpeConstants.Length.HEADER - 2), GpeConstants.Delimiter.PRIMITIVE);
 
             ValidateMessageCrc(header, fids);
 
@@ -103,7 +103,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             // without FIDs, "0000" or "A5A5" (0x0000 or 0xA5A5) are accepted as valid
             if (fids.Count == 0)
             {
-                if (header.Crc16 == 0 || header.Crc16 == 42405)
+                if (header.Crc16 == 0 || header.Crc16 == GpeConstants.DEFAULT_CRC)
                 {
                     return;
                 }
@@ -156,7 +156,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
 
             // 0xA5A5 marks a confirmation. Adding any FID afterwards would overwrite it through
             // UpdateCrc.
-            msg.Header.Crc16 = 42405;
+            msg.Header.Crc16 = GpeConstants.DEFAULT_CRC;
 
             return msg;
         }
@@ -206,7 +206,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
         {
             get
             {
-                if (header.Crc16 == 42405)
+                if (header.Crc16 == GpeConstants.DEFAULT_CRC)
                     return MessageType.Confirmation;
 
                 if (header.Crc16 == 0)
@@ -527,23 +527,23 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Message
             foreach (var item in this.ToBytes())
             {
                 hexBuffer.AppendFormat(" {0:X2}", item);
-                if (item == 32)
+                if (item == GpeConstants.MSG_SPC)
                 {
                     asciiBuffer += "<SPC>";
                 }
-                else if (item == 2)
+                else if (item == GpeConstants.STX)
                 {
                     asciiBuffer += "<STX>";
                 }
-                else if (item == 3)
+                else if (item == GpeConstants.ETX)
                 {
                     asciiBuffer += "<ETX>";
                 }
-                else if (item == 28)
+                else if (item == GpeConstants.Delimiter.PRIMITIVE)
                 {
                     asciiBuffer += "<FS>";
                 }
-                else if (item == 29)
+                else if (item == GpeConstants.Delimiter.GROUP)
                 {
                     asciiBuffer += "<GS>";
                 }

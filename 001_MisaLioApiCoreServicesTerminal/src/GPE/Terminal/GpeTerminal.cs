@@ -97,7 +97,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
                     Log(ex);
                     // Only code 108 restarts the whole command; every other failure is returned at
                     // once.
-                    if (ex is GpeCommandCodeException && ((GpeCommandCodeException)ex).Code == 108) {
+                    if (ex is GpeCommandCodeException && ((GpeCommandCodeException)ex).Code == GpeConstants.ERR_ID_BUSY) {
                         if (additionalRetryAttempts-- > 0) {
                             Thread.Sleep(15000);
                             continue;
@@ -122,7 +122,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
                     Log(command, LogType.SEND);
                 }
                 try {
-                    confirmation = GpeMessage.Parse(channel.Read(15000));
+                    confirmation = GpeMessage.Parse(channel.Read(GpeConstants.ACK_TIMEOUT));
                     Log(confirmation, LogType.RECV);
                     terminalId = confirmation.Header.TerminalId;
                     // Only response messages are checked; a confirmation or activity message here
@@ -139,7 +139,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
                             retryAttempt--;
                             Log(ex);
                             continue;
-                        } else if (ex is GpeCommandCodeException && ((GpeCommandCodeException)ex).Code != 108) {
+                        } else if (ex is GpeCommandCodeException && ((GpeCommandCodeException)ex).Code != GpeConstants.ERR_ID_BUSY) {
                             Wait();
                             command.SetTerminalId(terminalId);
                             useForSent = true;
@@ -158,7 +158,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
 
         private void SentErrorMessage(string terminalId, Exception ex) {
             // 106 is sent for a CRC error and 103 for every other parse error.
-            short errorCode = ((GpeMessageParseException)ex).Code == GpeMessageParseException.ErrorCode.CRC_INVALID ? (short)106 : (short)103;
+            short errorCode = ((GpeMessageParseException)ex).Code == GpeMessageParseException.ErrorCode.CRC_INVALID ? GpeConstants.ERR_ID_CRC_INVALID : GpeConstants.ERR_ID_MSG_FORMAT_INVALID;
             GpeMessage errorMessage = GpeMessage.CreateErrorMessage(terminalId, errorCode);
             channel.Write(errorMessage.ToBytes());
             Log(errorMessage, LogType.SEND);
@@ -173,7 +173,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
             GpeMessage response;
             // The first wait for the final response is 60 seconds; after a parse error it drops to
             // 15 seconds.
-            int readingTimeout = 60000;
+            int readingTimeout = GpeConstants.RECV_TIMEOUT;
             while (true) {
                 try {
                     response = GpeMessage.Parse(channel.Read(readingTimeout));
@@ -189,7 +189,7 @@ namespace MisaLio.Api.Core.Services.Terminal.GPE.Terminal {
                     } else {
                         // An activity or other non-response message restores the long timeout and
                         // the retry, and reading continues without limit.
-                        readingTimeout = 60000;
+                        readingTimeout = GpeConstants.RECV_TIMEOUT;
                         // Activity message is sent only in the first response. All following responses should be in fact responses
                         retryAttempt = 1;
                         continue;
