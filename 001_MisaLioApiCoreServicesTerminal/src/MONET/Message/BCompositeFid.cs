@@ -1,3 +1,4 @@
+using MisaLio.Api.Core.Services.Terminal.MONET.Common;
 using MisaLio.Api.Core.Services.Terminal.MONET.Extensions;
 using System.Collections.Generic;
 using System.Text;
@@ -6,7 +7,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
 {
     /// <summary>
     /// A fid that holds other fids. It is serialized as its own id followed by each sub-fid, with
-    /// 0x1d placed before every sub-fid.
+    /// GS placed before every sub-fid.
     /// </summary>
     public class BCompositeFid : BFid
     {
@@ -38,7 +39,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
             bytes.Add(Id);
             foreach (var fid in subFids)
             {
-                bytes.Add(0x1d);
+                bytes.Add(BConstants.MSG_GS);
                 bytes.AddRange(fid.ToBytes());
             }
             return bytes.ToArray();

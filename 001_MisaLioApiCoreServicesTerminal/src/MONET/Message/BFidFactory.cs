@@ -1,3 +1,4 @@
+using MisaLio.Api.Core.Services.Terminal.MONET.Common;
 using MisaLio.Api.Core.Services.Terminal.MONET.Message.Fids;
 using System.Collections.Generic;
 
@@ -17,27 +18,27 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
         /// </summary>
         public static BFid CreatePrimitive(byte id, byte? compositeId = null, byte[] value = null)
         {
-            if (compositeId == 0x39)
+            if (compositeId == BConstants.COMFID_ID_NINE)
             {
                 switch (id)
                 {
-                    case 0x53: return new BInvoiceNumber2Fid(value);
-                    case 0x50: return new BPartialApprovementFid(value);
+                    case BConstants.SUBFID_ID_INVOICE_NUMBER_2: return new BInvoiceNumber2Fid(value);
+                    case BConstants.SUBFID_ID_PARTIAL_APPROVEMENT: return new BPartialApprovementFid(value);
                     default: return new BDefaultFid(id, value);
                 }
             }
             switch (id)
             {
-                case 0x42: return new BAmount1Fid(value);
-                case 0x43: return new BAmount2Fid(value);
-                case 0x54: return new BTransactionTypeFid(value);
-                case 0x45: return new BCurrencyCodeFid(value);
-                case 0x52: return new BResponseCodeFid(value);
-                case 0x46: return new BApprovalCodeFid(value);
-                case 0x4a: return new BCardBrandFid(value);
-                case 0x50: return new BPanFid(value);
-                case 0x67: return new BServerMessageFid(value);
-                case 0x69: return new BSequenceIdFid(value);
+                case BConstants.FID_ID_AMOUNT_1: return new BAmount1Fid(value);
+                case BConstants.FID_ID_AMOUNT_2: return new BAmount2Fid(value);
+                case BConstants.FID_ID_TRANSACTION_TYPE: return new BTransactionTypeFid(value);
+                case BConstants.FID_ID_CURRENCY_CODE: return new BCurrencyCodeFid(value);
+                case BConstants.FID_ID_RESPONSE_CODE: return new BResponseCodeFid(value);
+                case BConstants.FID_ID_APPROVAL_CODE: return new BApprovalCodeFid(value);
+                case BConstants.FID_ID_CARD_BRAND: return new BCardBrandFid(value);
+                case BConstants.FID_ID_PAN: return new BPanFid(value);
+                case BConstants.FID_ID_SERVER_MSG: return new BServerMessageFid(value);
+                case BConstants.FID_ID_SEQ_ID: return new BSequenceIdFid(value);
                 default: return new BDefaultFid(id, value);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
+using MisaLio.Api.Core.Services.Terminal.MONET.Common;
 using MisaLio.Api.Core.Services.Terminal.MONET.Extensions;
 
 
@@ -34,8 +35,8 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
         {
             return new BHeader()
             {
-                ProtocolId = (ProtocolId)bytes[0],
-                MessageId = (MessageId)bytes[1],
+                ProtocolId = (ProtocolId)bytes[PROTOCOL_ID_OFFSET],
+                MessageId = (MessageId)bytes[MESSAGE_ID_OFFSET],
                 Version = byte.Parse(Encoding.ASCII.GetString(bytes.Range(VERSION_OFFSET, VERSION_LENGTH)), NumberStyles.HexNumber),
                 TerminalId = Encoding.ASCII.GetString(bytes.Range(TERMINAL_ID_OFFSET, TERMINAL_ID_LENGTH)),
                 Date = DateTime.ParseExact(Encoding.ASCII.GetString(bytes.Range(DATE_OFFSET, DATE_LENGTH)), "yyMMddHHmmss", null),
@@ -69,7 +70,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
             bytes.AddRange(Encoding.ASCII.GetBytes(string.Format("{0:X4}", Length)));
             // Four more ASCII characters are added after the fields that Parse reads, so ToBytes
             // returns 36 bytes while Parse reads only the first 32.
-            bytes.AddRange(Encoding.ASCII.GetBytes(string.Format("{0:X4}", (ushort)0xa5a5))); // Dummy FNC section
+            bytes.AddRange(Encoding.ASCII.GetBytes(string.Format("{0:X4}", BConstants.DEFAULT_CRC))); // Dummy FNC section
             return bytes.ToArray();
         }
         public override string ToString()

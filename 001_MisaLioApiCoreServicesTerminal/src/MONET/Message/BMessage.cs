@@ -48,9 +48,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Message
                 // message leaves 2 field bytes at offsets 37..38.
                 List<BFid> fids = ParseFids(bytes.Range(37, bytes.Length - 38), BConstants.MSG_FS);
 
-                BMessage msg = new BMessage(hdr, fids);
-
-                return msg;
+                return new BMessage(hdr, fids);
             }
             catch (Exception ex)
             {

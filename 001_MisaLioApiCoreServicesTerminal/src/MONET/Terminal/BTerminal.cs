@@ -140,9 +140,9 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Terminal
                 // The first wait lasts 10 seconds and gives up early on an Activity message. A
                 // null result starts a second wait of 60 seconds that skips Activity messages and
                 // reads until the matching response arrives.
-                BMessage response = Receive(request.TransactionType.Value, 10000, true);
+                BMessage response = Receive(request.TransactionType.Value, BConstants.ACK_TIMEOUT, true);
                 if (response == null)
-                    response = Receive(request.TransactionType.Value, 60000, false);
+                    response = Receive(request.TransactionType.Value, BConstants.RECV_TIMEOUT, false);
 
                 // The confirmation is sent before the response code is checked, so the terminal
                 // receives it even when the code is out of range.

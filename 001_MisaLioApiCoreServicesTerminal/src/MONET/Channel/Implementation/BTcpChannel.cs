@@ -2,14 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using log4net;
+using MisaLio.Api.Core.Services.Terminal.MONET.Common;
 
 
 
 namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
 {
     /// <summary>
-    /// TCP channel that reads one frame per call: a leading byte 2, then bytes up to and including
-    /// byte 3.
+    /// TCP channel that reads one frame per call: a leading STX, then bytes up to and including
+    /// ETX.
     /// </summary>
     public class BTcpChannel : BIChannel
     {
@@ -35,7 +36,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
             // refused connection releases the client and comes out as a channel error.
             try
             {
-                if (!client.ConnectAsync(config.RemoteAddress, config.RemotePort).Wait(15000))
+                if (!client.ConnectAsync(config.RemoteAddress, config.RemotePort).Wait(BConstants.CONN_TIMEOUT))
                 {
                     throw BChannelException.FailedWithException(new Exception("vypršel čas pro připojení k terminálu"));
                 }
@@ -68,9 +69,9 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
                 List<byte> buffer = new List<byte>();
 
                 int nextByte = stream.ReadByte();
-                // A first byte other than 2, including end of stream (-1), aborts the read without
+                // A first byte other than STX, including end of stream (-1), aborts the read without
                 // consuming more data.
-                if (nextByte != 2)
+                if (nextByte != BConstants.MSG_STX)
                 {
                     throw BChannelException.FailedAbort();
                 }
@@ -81,7 +82,7 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
                     nextByte = stream.ReadByte();
                     buffer.Add((byte)(nextByte));
                 }
-                while (nextByte != 3 && nextByte != -1);
+                while (nextByte != BConstants.MSG_ETX && nextByte != -1);
 
                 if (nextByte == -1)
                 {
