@@ -1,7 +1,6 @@
 using MisaLio.Api.Core;
 using log4net;
 using log4net.Appender;
-using log4net.Core;
 using log4net.Repository.Hierarchy;
 using System;
 using System.Collections.Generic;
@@ -63,7 +62,7 @@ namespace MisaLio.Worker
 
         private static void FlushLogger()
         {
-            foreach (IAppender appender in ((log4net.Repository.Hierarchy.Logger)((ILoggerWrapper)Logger).Logger).Appenders)
+            foreach (IAppender appender in ((Logger)Logger.Logger).Appenders)
             {
                 var rollingAppender = appender as RollingFileAppender;
                 if (rollingAppender != null)
