@@ -32,8 +32,8 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
             client = new TcpClient();
 
             // Connect is bounded at 15 seconds; a timeout is raised as a GENERAL channel error,
-            // not TIMEOUT, because the wrapped exception is not an IOException. A timeout or a
-            // refused connection releases the client and comes out as a channel error.
+            // not TIMEOUT, because the wrapped exception is not an IOException. A refused
+            // connection is a channel error too. Close releases the client in both cases.
             try
             {
                 if (!client.ConnectAsync(config.RemoteAddress, config.RemotePort).Wait(BConstants.CONN_TIMEOUT))
@@ -43,7 +43,6 @@ namespace MisaLio.Api.Core.Services.Terminal.MONET.Channel.Implementation
             }
             catch (Exception ex)
             {
-                client.Dispose();
                 throw ex is BChannelException ? ex : BChannelException.FailedWithException(ex.GetBaseException());
             }
             stream = client.GetStream();
